@@ -1,0 +1,11 @@
+/*
+ * Lists the three resource kinds; AwsProvider chooses its template and fill-in step from these.
+ */
+namespace Lorvivio.Spinup.Core.Models;
+
+public enum ResourceType
+{
+    VM,
+    Network,
+    LoadBalancer
+}
