@@ -49,6 +49,7 @@ public class StackService
         _provisionService = provisionService;
         _workspaceManager = workspaceManager;
         _ipDetectionService = ipDetectionService;
+        _provisionService.OnProgress += ReportProgress;
         _stacksFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
             ".spinup",
@@ -215,7 +216,7 @@ public class StackService
                     // sets SkipSecurityHardening to true in the request. A missing or unrecognised
                     // SecurityLevel falls back to Default, and "none" still yields an options
                     // object but sets SkipSecurityHardening to true.
-                    if (resourceType == ResourceType.Vm)
+                    if (resourceType == ResourceType.VM)
                     {
                         // Convert security level to options
                         securityHardeningOptions = definition.SecurityLevel?.ToLowerInvariant() switch

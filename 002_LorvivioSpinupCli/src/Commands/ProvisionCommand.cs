@@ -174,7 +174,7 @@ public class ProvisionCommand : Command
                     SecurityHardeningOptions? securityOptions = null;
                     // Hardening options are built only for VMs without --skip-security. Networks,
                     // load balancers and skipped VMs get a null SecurityHardening.
-                    if (!skipSecurity && resourceType == ResourceType.VirtualMachine)
+                    if (!skipSecurity && resourceType == ResourceType.VM)
                     {
                         securityOptions = GetSecurityOptions(securityLevel, sshPort);
                     }
@@ -196,7 +196,7 @@ public class ProvisionCommand : Command
                     };
 
                     // Set default image ID for VMs
-                    if (resourceType == ResourceType.VirtualMachine)
+                    if (resourceType == ResourceType.VM)
                     {
                         // The default image is resolved per region, and only in direct mode; a
                         // wizard request is used as returned.
@@ -244,7 +244,7 @@ public class ProvisionCommand : Command
                         {
                             Header = new PanelHeader(" Resource Information ")
                             {
-                                Alignment = Justify.Left
+                                Justification = Justify.Left
                             },
                             Border = BoxBorder.Rounded,
                             BorderStyle = new Style(Color.Green)
@@ -254,7 +254,7 @@ public class ProvisionCommand : Command
                         AnsiConsole.WriteLine();
                         
                         // Special handling for VM access
-                        if (request.ResourceType == ResourceType.VirtualMachine)
+                        if (request.ResourceType == ResourceType.VM)
                         {
                             // The request is passed along so the method can tell an explicitly
                             // skipped hardening apart from hardening that simply produced no
@@ -395,7 +395,7 @@ public class ProvisionCommand : Command
             {
                 Header = new PanelHeader(" Security Status ")
                 {
-                    Alignment = Justify.Left
+                    Justification = Justify.Left
                 },
                 Border = BoxBorder.Rounded,
                 BorderStyle = new Style(Color.Green)
@@ -412,7 +412,7 @@ public class ProvisionCommand : Command
             {
                 Header = new PanelHeader(" Security Warning ")
                 {
-                    Alignment = Justify.Left
+                    Justification = Justify.Left
                 },
                 Border = BoxBorder.Rounded,
                 BorderStyle = new Style(Color.Yellow)
@@ -437,7 +437,7 @@ public class ProvisionCommand : Command
             {
                 Header = new PanelHeader(" SSH Access ")
                 {
-                    Alignment = Justify.Left
+                    Justification = Justify.Left
                 },
                 Border = BoxBorder.Rounded,
                 BorderStyle = new Style(Color.Yellow)

@@ -383,9 +383,9 @@ public class StackCommand
                     // markup, so any new arm must use a valid Spectre colour.
                     var statusColor = stack.Status switch
                     {
-                        Lorvivio.Spinup.Core.Models.StackStatus.Running => "green",
-                        Lorvivio.Spinup.Core.Models.StackStatus.Pending => "yellow",
-                        Lorvivio.Spinup.Core.Models.StackStatus.Stopped => "yellow",
+                        Lorvivio.Spinup.Core.Models.StackStatus.Active => "green",
+                        Lorvivio.Spinup.Core.Models.StackStatus.Creating => "yellow",
+                        Lorvivio.Spinup.Core.Models.StackStatus.Failed => "yellow",
                         Lorvivio.Spinup.Core.Models.StackStatus.Destroying => "red",
                         _ => "dim"
                     };

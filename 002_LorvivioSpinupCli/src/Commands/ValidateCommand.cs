@@ -45,7 +45,7 @@ public class ValidateCommand : Command
                 AnsiConsole.MarkupLine("[bold]Cloud Provider Credentials:[/]");
 
                 // Check cloud provider credentials (optional)
-                var providers = new[] { CloudProvider.Azure, CloudProvider.AWS, CloudProvider.GCP, CloudProvider.Oracle };
+                var providers = new[] { CloudProvider.Azure, CloudProvider.AWS, CloudProvider.GCP, CloudProvider.DigitalOcean };
                 // Providers are checked one after another, so an exception here skips the
                 // remaining providers and the summary and goes to the catch block.
                 foreach (var provider in providers)

@@ -79,9 +79,9 @@ public class ProvisionWizard
             new SelectionPrompt<ResourceType>()
                 .Title("[bold]Select resource type:[/]")
                 .AddChoices(
-                    ResourceType.VirtualMachine,
+                    ResourceType.VM,
                     ResourceType.Network,
-                    ResourceType.Container)
+                    ResourceType.LoadBalancer)
         );
 
         // Resource-specific configuration
@@ -92,7 +92,7 @@ public class ProvisionWizard
         List<string>? subnetCidrs = null;
         int? port = null;
 
-        if (resourceType == ResourceType.VirtualMachine)
+        if (resourceType == ResourceType.VM)
         {
             var instanceTypes = InstanceTypes.Types[cloudProvider];
             var instanceChoice = AnsiConsole.Prompt(
@@ -118,7 +118,7 @@ public class ProvisionWizard
                 subnetCidrs = new List<string> { subnet1, subnet2 };
             }
         }
-        else if (resourceType == ResourceType.Container)
+        else if (resourceType == ResourceType.LoadBalancer)
         {
             // The prompt parses the answer as an int with 80 as the default; no port range is
             // enforced here.
@@ -182,7 +182,7 @@ public class ProvisionWizard
         string? imageId = null;
         // Runs after confirmation, so the provider's image lookup happens only when provisioning
         // will go ahead; it uses the selected region code.
-        if (resourceType == ResourceType.VirtualMachine)
+        if (resourceType == ResourceType.VM)
         {
             imageId = await provider.GetDefaultImageIdAsync(region.Code);
         }
