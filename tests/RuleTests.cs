@@ -1,7 +1,7 @@
 /*
  * The rules the jobs rest on, one group per part: name validation, hardening output, the
  * providers' rendering, stack definitions, the workspace index, the Terraform version check,
- * ProvisionService's failure paths and IP detection.
+ * ProcessRunner's prompt lines, ProvisionService's failure paths and IP detection.
  */
 using System.Net;
 using System.Text.RegularExpressions;
@@ -217,6 +217,19 @@ public class RuleTests
 
         Assert.Equal("203.0.113.5", outputs!["ip"]);
         Assert.Equal("3", outputs["n"]);
+    }
+
+    [Fact]
+    public async Task ProcessRunner_HandsOnAnUnfinishedPromptLineWhileTheProgramWaits()
+    {
+        var lines = new List<string>();
+
+        var (exitCode, output, _) = await new ProcessRunner().RunWithRealtimeOutputAsync(
+            "sh", "-c \"printf 'Enter a value: '; sleep 1; echo done; exit 3\"", ".", lines.Add);
+
+        Assert.Equal(3, exitCode);
+        Assert.Equal(["Enter a value: ", "done"], lines);
+        Assert.Contains("done", output);
     }
 
     [Fact]

@@ -2,7 +2,8 @@
  * Runs an external program with System.Diagnostics.Process in a given working directory and
  * captures its standard output and error. The realtime variant also hands each line to the
  * callers' callbacks as it arrives. Standard input is not redirected, so a program that asks a
- * question, such as Terraform's "Enter a value:", reads the answer from the user's console. The
+ * question, such as Terraform's "Enter a value:", reads the answer from the user's console; the
+ * unfinished prompt line is handed on after a short pause so that the user sees it. The
  * cancellation token kills the process and its children.
  */
 using System.Diagnostics;
@@ -51,23 +52,10 @@ public class ProcessRunner : IProcessRunner
         var output = new StringBuilder();
         var error = new StringBuilder();
 
-        // Lines arrive on thread-pool threads; each builder is written by one stream only.
-        process.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data == null) return;
-            output.AppendLine(e.Data);
-            onOutput?.Invoke(e.Data);
-        };
-        process.ErrorDataReceived += (_, e) =>
-        {
-            if (e.Data == null) return;
-            error.AppendLine(e.Data);
-            onError?.Invoke(e.Data);
-        };
-
         process.Start();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        var pumps = Task.WhenAll(
+            PumpAsync(process.StandardOutput, output, onOutput),
+            PumpAsync(process.StandardError, error, onError));
 
         try
         {
@@ -79,8 +67,39 @@ public class ProcessRunner : IProcessRunner
             throw;
         }
 
-        // The parameterless wait returns only after both redirected streams have been drained.
-        process.WaitForExit();
+        await pumps;
         return (process.ExitCode, output.ToString(), error.ToString());
+    }
+
+    /// <summary>
+    /// Reads a stream to its end, collecting its text and handing on each line. A line left
+    /// unfinished for a moment, such as a prompt waiting for an answer, is handed on as it stands.
+    /// </summary>
+    private static async Task PumpAsync(StreamReader reader, StringBuilder text, Action<string>? onLine)
+    {
+        var buffer = new char[4096];
+        var line = new StringBuilder();
+        void Flush()
+        {
+            text.AppendLine(line.ToString());
+            onLine?.Invoke(line.ToString());
+            line.Clear();
+        }
+
+        var read = reader.ReadAsync(buffer, 0, buffer.Length);
+        while (true)
+        {
+            if (line.Length > 0 && await Task.WhenAny(read, Task.Delay(200)) != read)
+                Flush();
+            var count = await read;
+            if (count == 0) break;
+            foreach (var c in buffer.AsSpan(0, count))
+            {
+                if (c == '\n') Flush();
+                else if (c != '\r') line.Append(c);
+            }
+            read = reader.ReadAsync(buffer, 0, buffer.Length);
+        }
+        if (line.Length > 0) Flush();
     }
 }
