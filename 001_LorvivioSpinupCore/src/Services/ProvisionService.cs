@@ -76,17 +76,28 @@ public class ProvisionService
         var workspace = await _workspaceManager.CreateWorkspaceAsync(request);
         await File.WriteAllTextAsync(Path.Combine(workspace.WorkspacePath, "main.tf"), config, cancellationToken);
 
-        OnProgress?.Invoke($"Initializing Terraform for {request.ResourceName}...");
-        var initResult = await _terraformRunner.InitAsync(workspace.WorkspacePath, cancellationToken);
-        if (!initResult.Success) return initResult;
+        // Stacks show their own progress, so Terraform's lines are kept off the console there.
+        var console = Console.Out;
+        if (request.SuppressOutput) Console.SetOut(TextWriter.Null);
+        TerraformResult applyResult;
+        try
+        {
+            OnProgress?.Invoke($"Initializing Terraform for {request.ResourceName}...");
+            var initResult = await _terraformRunner.InitAsync(workspace.WorkspacePath, cancellationToken);
+            if (!initResult.Success) return initResult;
 
-        OnProgress?.Invoke($"Planning changes for {request.ResourceName}...");
-        var planResult = await _terraformRunner.PlanAsync(workspace.WorkspacePath, cancellationToken);
-        if (!planResult.Success) return planResult;
+            OnProgress?.Invoke($"Planning changes for {request.ResourceName}...");
+            var planResult = await _terraformRunner.PlanAsync(workspace.WorkspacePath, cancellationToken);
+            if (!planResult.Success) return planResult;
 
-        OnProgress?.Invoke($"Applying changes for {request.ResourceName}...");
-        var applyResult = await _terraformRunner.ApplyAsync(workspace.WorkspacePath, request.AutoApprove, cancellationToken);
-        if (!applyResult.Success) return applyResult;
+            OnProgress?.Invoke($"Applying changes for {request.ResourceName}...");
+            applyResult = await _terraformRunner.ApplyAsync(workspace.WorkspacePath, request.AutoApprove, cancellationToken);
+            if (!applyResult.Success) return applyResult;
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
 
         applyResult.Outputs ??= await _terraformRunner.GetOutputsAsync(workspace.WorkspacePath, cancellationToken);
         await _workspaceManager.UpdateWorkspaceOutputsAsync(request.ResourceName, applyResult.Outputs);
