@@ -204,6 +204,21 @@ public class JobTests
     }
 
     [Fact]
+    public async Task StackDestroy_KeepsTheRecordWhileAResourceFails()
+    {
+        using var host = new SpinupHost();
+        await host.RunAsync("stack", "create", "--template", "small", "--cloud", "aws", "--region", "us-east-1", "--name", "stuck", "-y");
+        File.WriteAllText(Path.Combine(host.Workspace("stuck-db"), "terraform.tfstate"), "{");
+        Directory.Delete(host.Workspace("stuck-web"), recursive: true);
+
+        await host.RunAsync("stack", "destroy", "--name", "stuck", "-y");
+
+        Assert.Equal(["stuck-web", "stuck-db"], host.Stacks()["stuck"].ResourceNames);
+        Assert.Contains("Stack 'stuck' kept: failed to destroy stuck-db, stuck-web", host.Console.Output);
+        Assert.DoesNotContain("destroyed successfully", host.Console.Output);
+    }
+
+    [Fact]
     public async Task StackTemplates_ListsTheFourSizes()
     {
         using var host = new SpinupHost();

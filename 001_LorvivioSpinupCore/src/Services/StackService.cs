@@ -6,7 +6,7 @@
  * named instances, and provisions each one through the provision service. The stack is recorded
  * only after every instance succeeds; on failure, the instances already created are destroyed in
  * reverse order before the exception is rethrown. DestroyStackAsync walks the recorded names
- * backwards and then drops the record.
+ * backwards and drops the record only when none of them failed.
  */
 using System;
 using System.Collections.Generic;
@@ -381,6 +381,7 @@ public class StackService
 
         // The recorded names are in creation order, so the reversed list puts load balancers
         // first, then VMs, then networks.
+        var failedResources = new List<string>();
         foreach (var resourceName in reversedResources)
         {
             try
@@ -391,7 +392,13 @@ public class StackService
                     ReportProgress($"Destroying: {resourceName}");
                     // The caller's autoApprove flag is passed through here, unlike the cleanup
                     // path in CreateStackAsync.
-                    await _provisionService.DestroyAsync(resourceName, autoApprove);
+                    var result = await _provisionService.DestroyAsync(resourceName, autoApprove);
+                    if (!result.Success)
+                    {
+                        // A reported failure is turned into an exception so that the catch below
+                        // handles reported and thrown failures the same way.
+                        throw new Exception(result.Error);
+                    }
                     ReportProgress($"Destroyed {resourceName}");
                 }
                 else
@@ -401,12 +408,16 @@ public class StackService
             }
             catch (Exception ex)
             {
-                // A failure on one resource only warns and the loop continues. The record is
-                // removed afterwards regardless, so resources that failed to destroy are no longer
-                // listed in stacks.json.
+                // A failure on one resource warns and the loop continues with the others.
                 ReportWarning($"Failed to destroy {resourceName}: {ex.Message}");
+                failedResources.Add(resourceName);
             }
         }
+
+        // The record stays while any resource failed, so a later destroy can retry it; names
+        // already destroyed are then skipped as not found.
+        if (failedResources.Count > 0)
+            throw new Exception($"Stack '{stackName}' kept: failed to destroy {string.Join(", ", failedResources)}");
 
         // Remove stack info
         await RemoveStackInfoAsync(stackName);
