@@ -206,7 +206,8 @@ public class SecurityHardeningService : ISecurityHardeningService
         if (options.EnableAutomaticUpdates)
         {
             // Lists the origins unattended-upgrades may install from; Automatic-Reboot "false"
-            // means that updates needing a reboot wait for a manual one.
+            // means that updates needing a reboot wait for a manual one. The config lands in a
+            // Terraform heredoc, where $${ is the escape that writes a literal ${ into the file.
             sb.AppendLine("  - path: /etc/apt/apt.conf.d/50unattended-upgrades");
             sb.AppendLine("    permissions: '0644'");
             sb.AppendLine("    content: |");
