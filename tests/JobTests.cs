@@ -74,6 +74,19 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Provision_ShowsErrorsAndOutputsHoldingBrackets()
+    {
+        using var host = new SpinupHost();
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(host.Home, "home[1]")).FullName);
+
+        Assert.Equal(1, await host.RunAsync("provision", "-c", "aws", "-r", "us-east-1", "--resource", "vm", "-n", "web[1]", "-y"));
+        Assert.Equal(0, await host.RunAsync("provision", "-c", "aws", "-r", "us-east-1", "--resource", "vm", "-n", "web1", "-y"));
+
+        Assert.Contains("Name 'web[1]' may contain only letters, digits and hyphens", host.Output);
+        Assert.Contains("Workspace: " + Path.Combine(host.Home, "home[1]", ".spinup", "workspaces", "web1"), host.Output);
+    }
+
+    [Fact]
     public async Task Provision_WithoutCredentials_FailsAndCreatesNothing()
     {
         using var host = new SpinupHost();
@@ -126,8 +139,10 @@ public class JobTests
         File.Delete(plan);
 
         Assert.Equal(0, await host.RunAsync("plan", "--name", "planned"));
+        Assert.Equal(1, await host.RunAsync("plan", "--name", "planned[1]"));
 
         Assert.True(File.Exists(plan));
+        Assert.Contains("Resource 'planned[1]' not found", host.Console.Output);
     }
 
     [Fact]
@@ -136,8 +151,13 @@ public class JobTests
         using var host = new SpinupHost();
         await host.RunAsync("provision", "-c", "aws", "-r", "us-east-1", "--resource", "vm", "-n", "doomed", "-y");
 
+        host.Console.Interactive();
+        host.Console.Input.PushTextWithEnter("y");
+
+        Assert.Equal(1, await host.RunAsync("destroy", "--name", "doomed[1]"));
         Assert.Equal(0, await host.RunAsync("destroy", "--name", "doomed", "-y"));
 
+        Assert.Contains("Resource 'doomed[1]' not found", host.Console.Output);
         Assert.False(Directory.Exists(host.Workspace("doomed")));
         Assert.Empty(host.Index());
     }

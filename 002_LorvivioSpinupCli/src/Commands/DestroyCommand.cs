@@ -63,7 +63,7 @@ public class DestroyCommand : Command
                 if (!autoApprove)
                 {
                     // Defaults to false, so just pressing Enter cancels.
-                    var confirm = AnsiConsole.Confirm($"[yellow]Are you sure you want to destroy '{name}'?[/]", false);
+                    var confirm = AnsiConsole.Confirm($"[yellow]Are you sure you want to destroy '{Markup.Escape(name)}'?[/]", false);
                     if (!confirm)
                     {
                         AnsiConsole.MarkupLine("[yellow]Cancelled.[/]");
@@ -73,7 +73,7 @@ public class DestroyCommand : Command
                     }
                 }
 
-                AnsiConsole.MarkupLine($"[bold]Destroying resource: {name}[/]");
+                AnsiConsole.MarkupLine($"[bold]Destroying resource: {Markup.Escape(name)}[/]");
                 AnsiConsole.WriteLine();
 
                 var cancellationToken = context.GetCancellationToken();
@@ -93,7 +93,7 @@ public class DestroyCommand : Command
                     // message.
                     if (!string.IsNullOrEmpty(result.Error))
                     {
-                        AnsiConsole.MarkupLine($"[red]{result.Error}[/]");
+                        AnsiConsole.MarkupLine($"[red]{Markup.Escape(result.Error)}[/]");
                     }
                     context.ExitCode = 1;
                 }
@@ -102,7 +102,7 @@ public class DestroyCommand : Command
             {
                 // Any exception from the Terraform check or the destroy call ends up here as a
                 // one-line message and exit code 1.
-                AnsiConsole.MarkupLine($"[red]Error: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Error: {Markup.Escape(ex.Message)}[/]");
                 context.ExitCode = 1;
             }
         });

@@ -69,7 +69,7 @@ public class PlanCommand : Command
                     // 1 either way.
                     if (!string.IsNullOrEmpty(result.Error))
                     {
-                        AnsiConsole.MarkupLine($"[red]{result.Error}[/]");
+                        AnsiConsole.MarkupLine($"[red]{Markup.Escape(result.Error)}[/]");
                     }
                     context.ExitCode = 1;
                 }
@@ -78,7 +78,7 @@ public class PlanCommand : Command
             {
                 // Exceptions from the installation check or the plan call are reduced to their
                 // message with exit code 1.
-                AnsiConsole.MarkupLine($"[red]Error: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Error: {Markup.Escape(ex.Message)}[/]");
                 context.ExitCode = 1;
             }
         });

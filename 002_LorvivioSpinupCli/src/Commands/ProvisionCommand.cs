@@ -272,7 +272,7 @@ public class ProvisionCommand : Command
                     {
                         // Printed only when the service supplied an error text; otherwise the bare
                         // failure line stands alone.
-                        AnsiConsole.MarkupLine($"[red]{result.Error}[/]");
+                        AnsiConsole.MarkupLine($"[red]{Markup.Escape(result.Error)}[/]");
                     }
                     context.ExitCode = 1;
                 }
@@ -281,7 +281,7 @@ public class ProvisionCommand : Command
             {
                 // Catches exceptions from every step, including the Terraform check, the wizard
                 // and the image lookup, and reduces them to a single message with exit code 1.
-                AnsiConsole.MarkupLine($"[red]Error: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Error: {Markup.Escape(ex.Message)}[/]");
                 context.ExitCode = 1;
             }
         });
@@ -334,7 +334,7 @@ public class ProvisionCommand : Command
             var value = output.Value.Length > 80 ? output.Value.Substring(0, 77) + "..." : output.Value;
             // The display key is left-aligned and padded to 20 characters so the values line up in
             // a column.
-            lines.Add($"[cyan]{key,-20}[/] [white]{value}[/]");
+            lines.Add($"[cyan]{key,-20}[/] [white]{Markup.Escape(value)}[/]");
         }
 
         return string.Join("\n", lines);
@@ -389,7 +389,7 @@ public class ProvisionCommand : Command
         {
             var securityPanel = new Panel(
                 $"[green]Security hardening applied:[/]\n" +
-                $"[white]{hardeningDesc}[/]\n\n" +
+                $"[white]{Markup.Escape(hardeningDesc!)}[/]\n\n" +
                 $"[grey]Wait 2-3 minutes after boot for security configuration to complete.[/]\n" +
                 $"[grey]Check /var/log/spinup-security.log on the VM for status.[/]")
             {
@@ -430,9 +430,9 @@ public class ProvisionCommand : Command
             
             var sshPanel = new Panel(
                 $"[yellow]SSH private key saved to:[/]\n" +
-                $"[cyan]{sshKeyFile}[/]\n\n" +
+                $"[cyan]{Markup.Escape(sshKeyFile)}[/]\n\n" +
                 $"[yellow]To connect:[/]\n" +
-                $"[cyan]{sshCommand}[/]\n\n" +
+                $"[cyan]{Markup.Escape(sshCommand)}[/]\n\n" +
                 $"[grey]Note: The key file has been set to permission 0400[/]")
             {
                 Header = new PanelHeader(" SSH Access ")
@@ -446,7 +446,7 @@ public class ProvisionCommand : Command
         }
         
         AnsiConsole.WriteLine();
-        AnsiConsole.MarkupLine($"[grey]Workspace: {workspacePath}[/]");
+        AnsiConsole.MarkupLine($"[grey]Workspace: {Markup.Escape(workspacePath)}[/]");
     }
 
     /// <summary>

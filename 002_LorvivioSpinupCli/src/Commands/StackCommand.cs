@@ -447,7 +447,7 @@ public class StackCommand
 
                 if (stack == null)
                 {
-                    AnsiConsole.MarkupLine($"[red]Error: Stack '{name}' not found[/]");
+                    AnsiConsole.MarkupLine($"[red]Error: Stack '{Markup.Escape(name)}' not found[/]");
                     return;
                 }
 
@@ -602,8 +602,8 @@ public class StackCommand
         var stackService = new StackService(provisionService, workspaceManager, ipService);
 
         stackService.OnProgress += msg => AnsiConsole.MarkupLine($"[green]>[/] {msg}");
-        stackService.OnError += msg => AnsiConsole.MarkupLine($"[red]Error:[/] {msg}");
-        stackService.OnWarning += msg => AnsiConsole.MarkupLine($"[yellow]Warning:[/] {msg}");
+        stackService.OnError += msg => AnsiConsole.MarkupLine($"[red]Error:[/] {Markup.Escape(msg)}");
+        stackService.OnWarning += msg => AnsiConsole.MarkupLine($"[yellow]Warning:[/] {Markup.Escape(msg)}");
 
         return stackService;
     }

@@ -79,7 +79,7 @@ public class ValidateCommand : Command
             catch (Exception ex)
             {
                 // Any thrown exception gives exit code 1, the same as a failed Terraform check.
-                AnsiConsole.MarkupLine($"[red]Error: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[red]Error: {Markup.Escape(ex.Message)}[/]");
                 context.ExitCode = 1;
             }
         });

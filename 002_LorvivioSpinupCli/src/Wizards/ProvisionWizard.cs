@@ -137,7 +137,7 @@ public class ProvisionWizard
         // building a request.
         if (existing != null)
         {
-            AnsiConsole.MarkupLine($"[red]Error: Resource '{resourceName}' already exists[/]");
+            AnsiConsole.MarkupLine($"[red]Error: Resource '{Markup.Escape(resourceName)}' already exists[/]");
             return null;
         }
 
@@ -155,7 +155,7 @@ public class ProvisionWizard
         table.AddRow("Cloud Provider", cloudProvider.ToString());
         table.AddRow("Region", $"{region.Code} - {region.Name}");
         table.AddRow("Resource Type", resourceType.ToString());
-        table.AddRow("Resource Name", resourceName);
+        table.AddRow("Resource Name", Markup.Escape(resourceName));
 
         // Each optional row appears only when its value was set by the type-specific branch above.
         if (instanceType != null)
