@@ -9,6 +9,7 @@
  * destroy read stack state back from the service, while templates prints a fixed table.
  */
 using System.CommandLine;
+using Lorvivio.Spinup.Core.Models;
 using Lorvivio.Spinup.Core.Services;
 using Spectre.Console;
 
@@ -81,7 +82,7 @@ public class StackCommand
         {
             try
             {
-                Lorvivio.Spinup.Core.Models.StackDefinition? definition = null;
+                StackDefinition? definition = null;
 
                 // Load from file
                 if (!string.IsNullOrEmpty(file))
@@ -383,10 +384,10 @@ public class StackCommand
                     // markup, so any new arm must use a valid Spectre colour.
                     var statusColor = stack.Status switch
                     {
-                        Lorvivio.Spinup.Core.Models.StackStatus.Active => "green",
-                        Lorvivio.Spinup.Core.Models.StackStatus.Creating => "yellow",
-                        Lorvivio.Spinup.Core.Models.StackStatus.Failed => "yellow",
-                        Lorvivio.Spinup.Core.Models.StackStatus.Destroying => "red",
+                        StackStatus.Active => "green",
+                        StackStatus.Creating => "yellow",
+                        StackStatus.Failed => "yellow",
+                        StackStatus.Destroying => "red",
                         _ => "dim"
                     };
 
@@ -521,7 +522,7 @@ public class StackCommand
     /// Prints two tables, stack properties and then one row per resource entry (not per expanded
     /// instance), followed by a VM total line.
     /// </summary>
-    private static void DisplayStackSummary(Lorvivio.Spinup.Core.Models.StackDefinition definition)
+    private static void DisplayStackSummary(StackDefinition definition)
     {
         AnsiConsole.MarkupLine($"[bold]Stack Summary[/]");
 
@@ -611,7 +612,7 @@ public class StackCommand
     /// <summary>
     /// Get a template definition for the specified size and cloud.
     /// </summary>
-    private static Lorvivio.Spinup.Core.Models.StackDefinition? GetTemplateDefinition(string size, string cloud, string region, string name)
+    private static StackDefinition? GetTemplateDefinition(string size, string cloud, string region, string name)
     {
         // First try the StackService built-in templates
         var definition = StackService.GetBuiltInTemplate(size, cloud, region, name);
@@ -630,7 +631,7 @@ public class StackCommand
     /// <summary>
     /// Generate a template definition for the specified cloud.
     /// </summary>
-    private static Lorvivio.Spinup.Core.Models.StackDefinition? GenerateTemplate(string size, string cloud, string region, string name)
+    private static StackDefinition? GenerateTemplate(string size, string cloud, string region, string name)
     {
         // Get cloud-specific instance types
         var instanceTypes = GetInstanceTypesForCloud(cloud);
@@ -645,34 +646,34 @@ public class StackCommand
         // and lb entries leave Count at the model's default. VM types come from the per-cloud
         // tiers; for example, aws with large gives three t3.small web VMs and one t3.large data
         // VM.
-        List<Lorvivio.Spinup.Core.Models.StackResource>? resources = size switch
+        List<StackResource>? resources = size switch
         {
-            "small" => new List<Lorvivio.Spinup.Core.Models.StackResource>
+            "small" => new List<StackResource>
             {
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "web", Count = 1, InstanceType = instanceTypes.Small, Role = "web" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "db", Count = 1, InstanceType = instanceTypes.Medium, Role = "database" }
+                new StackResource { Type = "vm", Name = "web", Count = 1, InstanceType = instanceTypes.Small, Role = "web" },
+                new StackResource { Type = "vm", Name = "db", Count = 1, InstanceType = instanceTypes.Medium, Role = "database" }
             },
-            "medium" => new List<Lorvivio.Spinup.Core.Models.StackResource>
+            "medium" => new List<StackResource>
             {
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "web", Count = 2, InstanceType = instanceTypes.Small, Role = "web" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "db", Count = 1, InstanceType = instanceTypes.Medium, Role = "database" }
+                new StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
+                new StackResource { Type = "vm", Name = "web", Count = 2, InstanceType = instanceTypes.Small, Role = "web" },
+                new StackResource { Type = "vm", Name = "db", Count = 1, InstanceType = instanceTypes.Medium, Role = "database" }
             },
-            "large" => new List<Lorvivio.Spinup.Core.Models.StackResource>
+            "large" => new List<StackResource>
             {
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "loadbalancer", Name = "lb", Port = 80 },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "web", Count = 3, InstanceType = instanceTypes.Small, Role = "web" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "data", Count = 1, InstanceType = instanceTypes.Large, Role = "database+cache" }
+                new StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
+                new StackResource { Type = "loadbalancer", Name = "lb", Port = 80 },
+                new StackResource { Type = "vm", Name = "web", Count = 3, InstanceType = instanceTypes.Small, Role = "web" },
+                new StackResource { Type = "vm", Name = "data", Count = 1, InstanceType = instanceTypes.Large, Role = "database+cache" }
             },
-            "xl" => new List<Lorvivio.Spinup.Core.Models.StackResource>
+            "xl" => new List<StackResource>
             {
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "loadbalancer", Name = "lb", Port = 80 },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "web", Count = 4, InstanceType = instanceTypes.Medium, Role = "web" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "db-primary", Count = 1, InstanceType = instanceTypes.XLarge, Role = "database-primary" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "db-replica", Count = 1, InstanceType = instanceTypes.XLarge, Role = "database-replica" },
-                new Lorvivio.Spinup.Core.Models.StackResource { Type = "vm", Name = "cache", Count = 1, InstanceType = instanceTypes.Large, Role = "cache" }
+                new StackResource { Type = "network", Name = "network", Cidr = "10.0.0.0/16" },
+                new StackResource { Type = "loadbalancer", Name = "lb", Port = 80 },
+                new StackResource { Type = "vm", Name = "web", Count = 4, InstanceType = instanceTypes.Medium, Role = "web" },
+                new StackResource { Type = "vm", Name = "db-primary", Count = 1, InstanceType = instanceTypes.XLarge, Role = "database-primary" },
+                new StackResource { Type = "vm", Name = "db-replica", Count = 1, InstanceType = instanceTypes.XLarge, Role = "database-replica" },
+                new StackResource { Type = "vm", Name = "cache", Count = 1, InstanceType = instanceTypes.Large, Role = "cache" }
             },
             _ => null
         };
@@ -684,7 +685,7 @@ public class StackCommand
 
         // SecurityLevel is fixed to default for generated templates, and SshPort is not set here,
         // so it keeps whatever the model defaults to.
-        return new Lorvivio.Spinup.Core.Models.StackDefinition
+        return new StackDefinition
         {
             Name = name,
             Cloud = cloud,
