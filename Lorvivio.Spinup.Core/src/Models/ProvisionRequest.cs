@@ -1,6 +1,6 @@
 /*
  * Carries one provisioning order. Vendor, region, kind and name are required. The optional size,
- * network and port fields may be left null, and AwsProvider then substitutes its defaults.
+ * network and port fields may be left null, and the provider then substitutes its defaults.
  */
 namespace Lorvivio.Spinup.Core.Models;
 
@@ -10,14 +10,14 @@ public class ProvisionRequest
     public required string Region { get; set; }
     public required ResourceType ResourceType { get; set; }
     /// <summary>
-    /// AwsProvider rewrites this into a Terraform-safe name before filling templates.
+    /// Each provider rewrites this into a Terraform-safe name before filling templates.
     /// </summary>
     public required string ResourceName { get; set; }
     public string? InstanceType { get; set; }
     public string? ImageId { get; set; }
     public string? CidrBlock { get; set; }
     /// <summary>
-    /// AwsProvider reads at most the first two entries.
+    /// The providers that use it read at most the first two entries.
     /// </summary>
     public List<string>? SubnetCidrs { get; set; }
     public int? Port { get; set; }

@@ -8,7 +8,7 @@ namespace Lorvivio.Spinup.Core.Models;
 public class RegionInfo
 {
     /// <summary>
-    /// The identifier a vendor expects, e.g. us-east-1 or nyc3. AwsProvider puts a request's region
+    /// The identifier a vendor expects, e.g. us-east-1 or nyc3. The providers put a request's region
     /// into templates unchanged and does not check it against this table.
     /// </summary>
     public required string Code { get; set; }

@@ -1,5 +1,5 @@
 /*
- * Lists the three resource kinds; AwsProvider chooses its template and fill-in step from these.
+ * Lists the three resource kinds; each provider chooses its template and fill-in step from these.
  */
 namespace Lorvivio.Spinup.Core.Models;
 
