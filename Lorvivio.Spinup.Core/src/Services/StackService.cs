@@ -361,7 +361,7 @@ public class StackService
             r.Type.ToLowerInvariant() != "vm" &&
             r.Type.ToLowerInvariant() != "loadbalancer"));
 
-        return ordered.ToList();
+        return ordered;
     }
 
     /// <summary>

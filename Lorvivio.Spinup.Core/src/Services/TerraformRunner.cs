@@ -60,8 +60,7 @@ public class TerraformRunner : ITerraformRunner
                 var lines = output.Split('\n');
                 // The first line is kept: "Terraform v1.6.0\non linux_amd64" gives "Terraform
                 // v1.6.0", and Trim also drops a trailing carriage return.
-                var versionLine = lines[0].Trim();
-                return versionLine;
+                return lines[0].Trim();
             }
             return null;
         }

@@ -142,9 +142,7 @@ public class AwsProvider(ISecurityHardeningService securityService) : ICloudProv
         if (stream == null)
         {
             // Fallback to file-based template
-            var templatePath = Path.Combine(
-                Path.Combine(AppContext.BaseDirectory, "Templates"),
-                templateName);
+            var templatePath = Path.Combine(AppContext.BaseDirectory, "Templates", templateName);
 
             if (File.Exists(templatePath))
             {

@@ -166,9 +166,7 @@ public class AzureProvider : ICloudProvider
         if (stream == null)
         {
             // Fallback to file system if embedded resource not found
-            var templatePath = Path.Combine(
-                Path.Combine(AppContext.BaseDirectory, "Templates"),
-                templateName);
+            var templatePath = Path.Combine(AppContext.BaseDirectory, "Templates", templateName);
             
             if (File.Exists(templatePath))
             {
