@@ -392,8 +392,7 @@ public class StackCommand
                     };
 
                     // The Resources column counts the names the stack records, and the creation
-                    // time is formatted to the minute, for example 2 plus a time like 14:05 after
-                    // the date.
+                    // time is formatted to the minute, for example 2026-01-05 14:05.
                     table.AddRow(
                         $"[cyan]{stack.Name}[/]",
                         stack.CloudProvider.ToString(),

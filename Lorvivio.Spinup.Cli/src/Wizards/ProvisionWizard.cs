@@ -26,9 +26,9 @@ public class ProvisionWizard
     }
 
     /// <summary>
-    /// Returns null in four cases: missing credentials, a name already in use, the user declining
-    /// at the review step, or a null image lookup result is not among them, since that still builds
-    /// a request.
+    /// Returns null in three cases: missing credentials, a name already in use, or the user
+    /// declining at the review step. A null image lookup result is not among them, since that still
+    /// builds a request.
     /// </summary>
     public async Task<ProvisionRequest?> RunAsync()
     {
